@@ -532,7 +532,7 @@ namespace PrioritizeTypeDependency
             // The resolver targets the framework of this running tool, or none when the entry
             // assembly has no TargetFrameworkAttribute.
             var frameworkName = Assembly.GetEntryAssembly()?.GetCustomAttribute<System.Runtime.Versioning.TargetFrameworkAttribute>()?.FrameworkName;
-            var resolver = new UniversalAssemblyResolver(appDll, false, frameworkName, PEStreamOptions.Default, MetadataReaderOptions.ApplyWindowsRuntimeProjections); 
+            var resolver = new UniversalAssemblyResolver(appDll, false, frameworkName, null, PEStreamOptions.Default, MetadataReaderOptions.ApplyWindowsRuntimeProjections); 
             
             // Every library directory becomes a search path, so references between libraries
             // resolve from the map's locations.

@@ -136,6 +136,11 @@ namespace PrioritizeTypeDependency
             VisitChildren(conditionalExpression);
         }
 
+        public void VisitDeclarationExpression(DeclarationExpression declarationExpression)
+        {
+            VisitChildren(declarationExpression);
+        }
+
         public void VisitDefaultValueExpression(DefaultValueExpression defaultValueExpression)
         {
             VisitChildren(defaultValueExpression);
@@ -225,6 +230,11 @@ namespace PrioritizeTypeDependency
             return;
         }
 
+        public void VisitRecursivePatternExpression(RecursivePatternExpression recursivePatternExpression)
+        {
+            VisitChildren(recursivePatternExpression);
+        }
+
         public void VisitSizeOfExpression(SizeOfExpression sizeOfExpression)
         {
             PrintUnimplementedVisit(sizeOfExpression);
@@ -233,6 +243,16 @@ namespace PrioritizeTypeDependency
         public void VisitStackAllocExpression(StackAllocExpression stackAllocExpression)
         {
             PrintUnimplementedVisit(stackAllocExpression);
+        }
+
+        public void VisitSwitchExpression(SwitchExpression switchExpression)
+        {
+            VisitChildren(switchExpression);
+        }
+
+        public void VisitSwitchExpressionSection(SwitchExpressionSection switchExpressionSection)
+        {
+            VisitChildren(switchExpressionSection);
         }
 
         public void VisitThisReferenceExpression(ThisReferenceExpression thisReferenceExpression)
@@ -273,6 +293,11 @@ namespace PrioritizeTypeDependency
         public void VisitUndocumentedExpression(UndocumentedExpression undocumentedExpression)
         {
             PrintUnimplementedVisit(undocumentedExpression);
+        }
+
+        public void VisitWithInitializerExpression(WithInitializerExpression withInitializerExpression)
+        {
+            VisitChildren(withInitializerExpression);
         }
 
         public void VisitQueryExpression(QueryExpression queryExpression)
@@ -429,6 +454,11 @@ namespace PrioritizeTypeDependency
         private static List<string> GetTypeParameterNames(AstNodeCollection<TypeParameterDeclaration> typeParameters)
         {
             return typeParameters.ToList().ConvertAll(input => input.Name);
+        }
+
+        public void VisitExtensionDeclaration(ExtensionDeclaration extensionDeclaration)
+        {
+            VisitChildren(extensionDeclaration);
         }
 
         public void VisitUsingAliasDeclaration(UsingAliasDeclaration usingAliasDeclaration)
@@ -677,6 +707,16 @@ namespace PrioritizeTypeDependency
             VisitChildren(variableInitializer);
         }
 
+        public void VisitSingleVariableDesignation(SingleVariableDesignation singleVariableDesignation)
+        {
+            VisitChildren(singleVariableDesignation);
+        }
+
+        public void VisitParenthesizedVariableDesignation(ParenthesizedVariableDesignation parenthesizedVariableDesignation)
+        {
+            VisitChildren(parenthesizedVariableDesignation);
+        }
+
         public void VisitFixedFieldDeclaration(FixedFieldDeclaration fixedFieldDeclaration)
         {
             PrintUnimplementedVisit(fixedFieldDeclaration);
@@ -868,9 +908,14 @@ namespace PrioritizeTypeDependency
             PrintUnimplementedVisit(placeholder);
         }
 
-        public void VisitFunctionPointerType(FunctionPointerType functionPointerType)
+        public void VisitFunctionPointerType(FunctionPointerAstType functionPointerType)
         {
             PrintUnimplementedVisit(functionPointerType);
+        }
+
+        public void VisitInvocationType(InvocationAstType invocationType)
+        {
+            VisitChildren(invocationType);
         }
     }
 }

@@ -7,8 +7,10 @@ using ICSharpCode.Decompiler.CSharp;
 using ICSharpCode.Decompiler.CSharp.Syntax;
 using ICSharpCode.Decompiler.DebugInfo;
 using ICSharpCode.Decompiler.Metadata;
+using ICSharpCode.Decompiler.TypeSystem;
 using Mono.Cecil;
 using Mono.Collections.Generic;
+using TypeDefinitionHandle = System.Reflection.Metadata.TypeDefinitionHandle;
 using IAssemblyResolver = ICSharpCode.Decompiler.Metadata.IAssemblyResolver;
 
 namespace PrioritizeTypeDependency
@@ -289,8 +291,9 @@ namespace PrioritizeTypeDependency
         private static SyntaxTree TryDecompile(CSharpDecompiler decompiler, IEnumerable<string> typesToAnalyze)
         {
             // Names are parsed in reflection form, e.g. "Ns.Outer`1+Inner".
-            var fullTypeNames = typesToAnalyze.Select(type => new ICSharpCode.Decompiler.TypeSystem.FullTypeName(type));
-            return decompiler.DecompileTypes(fullTypeNames);
+            var typeHandles = typesToAnalyze.Select(type =>
+                (TypeDefinitionHandle)decompiler.TypeSystem.MainModule.GetTypeDefinition(new ICSharpCode.Decompiler.TypeSystem.FullTypeName(type)).MetadataToken);
+            return decompiler.DecompileTypes(typeHandles);
         }
     }
 }
