@@ -414,8 +414,8 @@ namespace PrioritizeTypeDependency
 
             VisitChildren(typeDeclaration);
 
-            // Removes every entry equal to one of these names, not just one occurrence each.
-            _currentParameterTypes.RemoveAll(item => typeParameterNames.Contains(item));
+            // Removes one occurrence of each name, so an enclosing scope that reuses it keeps its own.
+            typeParameterNames.ForEach(item => _currentParameterTypes.Remove(item));
 
             _currentDeclaredType = oldDeclaredType;
             _currentNamespace = oldNamespace;
@@ -684,7 +684,7 @@ namespace PrioritizeTypeDependency
             List<string> typeParameterNames = GetTypeParameterNames(methodDeclaration.TypeParameters);
             _currentParameterTypes.AddRange(typeParameterNames);
             VisitChildren(methodDeclaration);
-            _currentParameterTypes.RemoveAll(item => typeParameterNames.Contains(item));
+            typeParameterNames.ForEach(item => _currentParameterTypes.Remove(item));
         }
 
         public void VisitOperatorDeclaration(OperatorDeclaration operatorDeclaration)
@@ -732,9 +732,15 @@ namespace PrioritizeTypeDependency
             VisitChildren(syntaxTree);
         }
 
+        /// <summary>
+        /// Records the type's own name, without its type arguments, then visits those arguments.
+        /// </summary>
         public void VisitSimpleType(SimpleType simpleType)
         {
-            AddOrVisitChildren(simpleType);
+            AddUsedType(RemoveParamType(simpleType));
+
+            foreach (var argType in simpleType.TypeArguments)
+                argType.AcceptVisitor(this);
         }
 
         /// <summary>

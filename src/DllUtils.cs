@@ -135,7 +135,8 @@ namespace PrioritizeTypeDependency
             {
                 try
                 {
-                    var typesAndDelegatesInAssembly = ExtendWithNested(ModuleDefinition.ReadModule(path).Types);
+                    using var module = ModuleDefinition.ReadModule(path);
+                    var typesAndDelegatesInAssembly = ExtendWithNested(module.Types);
                     var (typesInAssembly, delegatesInAssembly) = SplitTypes(typesAndDelegatesInAssembly);
                     var types = GetTypesFqns(typesInAssembly);
                     refTypes.AddMany(dll, types);

@@ -58,7 +58,10 @@ namespace PrioritizeTypeDependency.Tests
         [Fact]
         public void AnalyzesAppAndTheLibraryItUses()
         {
-            var mapFile = WriteMap(new Dictionary<string, string> { { "Lib", LibDll } });
+            // A copy of its own, so no other test holds the library file.
+            var lib = Path.Combine(_dir, "Lib.dll");
+            File.Copy(LibDll, lib);
+            var mapFile = WriteMap(new Dictionary<string, string> { { "Lib", lib } });
             Directory.CreateDirectory(Path.Combine(_dir, "result"));
 
             RunMain(AppDll, mapFile, Path.Combine(_dir, "result"));
@@ -68,6 +71,8 @@ namespace PrioritizeTypeDependency.Tests
             Assert.Contains("\"AppNs.Consumer\"\t->\t\"LibNs.Outer.Inner(Lib)\"", appGraph);
             Assert.Contains("\"AppNs.Consumer\"\t->\t\"LibNs.Box(Lib)\"", appGraph);
             Assert.Contains("\"AppNs.Consumer\"\t->\t\"AppNs.Local\"", appGraph);
+            Assert.Contains("\"AppNs.Consumer\"\t->\t\"Bag(Lib)\"", appGraph);
+            Assert.Contains("\"AppNs.Consumer\"\t->\t\"Plain(Lib)\"", appGraph);
             Assert.DoesNotContain("LibNs.Handler", appGraph);
             Assert.DoesNotContain("\"T", appGraph);
 
@@ -79,11 +84,13 @@ namespace PrioritizeTypeDependency.Tests
             var summaryGraph = Read("dots", "summarygraph.dll.dot");
             Assert.Single(Regex.Matches(summaryGraph, "\"App.dll\"\t->\t\"Lib.dll\""));
 
-            Assert.Equal(Path.GetFullPath(LibDll), ReadJson("imports.json")["LibNs.Widget"]);
+            Assert.Equal(lib, ReadJson("imports.json")["LibNs.Widget"]);
             var fullTypeNames = ReadJson("fullTypeNames.json");
             Assert.Equal("LibNs.Outer+Inner", fullTypeNames["LibNs.Outer.Inner"]);
             Assert.Equal("LibNs.Box`1", fullTypeNames["LibNs.Box"]);
-            Assert.Equal(LibDll, ReadJson("delegates.json")["LibNs.Handler"]);
+            Assert.Equal(lib, ReadJson("delegates.json")["LibNs.Handler"]);
+            // Only a library file that was released after reading opens unshared.
+            File.Open(lib, FileMode.Open, FileAccess.Read, FileShare.None).Dispose();
         }
 
         [Fact]

@@ -7,6 +7,7 @@ namespace AppNs
         public LibNs.Box<LibNs.Helper> Box;
         public LibNs.Handler Handler;
         public Local Local;
+        public Bag<Plain> Bag;
 
         public T Pass<T>(T value)
         {

@@ -30,3 +30,11 @@ namespace LibNs
     {
     }
 }
+
+public class Plain
+{
+}
+
+public class Bag<T>
+{
+}
