@@ -64,7 +64,7 @@ namespace PrioritizeTypeDependency
                 OutputFullTypeName();
                 OutputDelegatesMap();
             }
-            catch (WsException e)
+            catch (WsException)
             {
                 // Any WsException ends the process with exit code -1; other exceptions are not
                 // caught here.
@@ -615,17 +615,17 @@ namespace PrioritizeTypeDependency
             }
             // The file name is the graph label with ".dll.dot" appended, e.g. label "Foo" gives
             // "dots/Foo.dll.dot".
-            return dotDir + Path.DirectorySeparatorChar + graphLabel + ".dll" + DotExtension;
+            return dotDir + Path.DirectorySeparatorChar + graphLabel + DllExtension + DotExtension;
         }
 
         private String GetOutDirectory()
         {
-            String dotDir = Path.Combine(_outputDir, OutFolderName);
-            if (!Directory.Exists(dotDir))
+            String outDir = Path.Combine(_outputDir, OutFolderName);
+            if (!Directory.Exists(outDir))
             {
-                Directory.CreateDirectory(dotDir);
+                Directory.CreateDirectory(outDir);
             }
-            return dotDir;
+            return outDir;
         }
 
         private void OutputToConsole(IDotGraph graph)
