@@ -783,7 +783,7 @@ namespace PrioritizeTypeDependency
         /// </summary>
         private void AddUsedType(string type)
         {
-            // Do nothing if the it is a type parameter
+            // Do nothing if it is a type parameter
             if (_currentParameterTypes.Contains(type)) return;
 
             // Nothing is recorded outside a type declaration.

@@ -95,10 +95,8 @@ namespace PrioritizeTypeDependency
         /// </summary>
         public static List<string> ExtendWithAssemblies(Dictionary<string, string> dllToPath, string assembleDirPath)
         {
-            List<string> assemblyPaths = new List<string>();
             var allDlls = GetAllDllPaths(assembleDirPath);
-            assemblyPaths.AddRange(allDlls);
-            foreach (var dll in assemblyPaths)
+            foreach (var dll in allDlls)
             {
                 var fileName = Path.GetFileNameWithoutExtension(dll);
                 if (fileName == null)

@@ -19,7 +19,7 @@ namespace PrioritizeTypeDependency.Graphs
         /// </summary>
         private readonly Dictionary<T, DotNode<T>> _valueToNodeObject = new Dictionary<T, DotNode<T>>();
 
-        // dependency nodes that should be declared in the graph wtihout any outgoing edge.
+        // dependency nodes that should be declared in the graph without any outgoing edge.
         private HashSet<T> _nodesToDeclare = new HashSet<T>();
 
         public DotGraph(string graphName)
